@@ -46,7 +46,7 @@ namespace satin_nab.Tests
             till.Folder = Path.Combine(Path.GetTempPath(), "satin-nab-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(till.Folder);
 
-            string exe = typeof(Library.G).Assembly.Location;
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "satin-nab.exe");
             string[] all = wrapper.Concat(new string[] { "mono", exe, "path=" + Path.Combine(till.Folder, "log") })
                 .Concat(args).ToArray();
 
