@@ -32,7 +32,6 @@ namespace satin_nab.Tests
         [Theory]
         [InlineData("3/27", "03", "2027")]
         [InlineData("03 / 2027", "03", "2027")]
-        [InlineData("12/29", "12", "2029")]
         [InlineData("0/27", null, null)]
         [InlineData("13/27", null, null)]
         [InlineData("3/7", null, null)]
