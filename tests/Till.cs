@@ -13,7 +13,6 @@ namespace satin_nab.Tests
     //////////////////////////////////////////////////////////////////////
     class Till
     {
-        public string Folder { get; private set; }
         public int ExitCode { get; private set; }
         public string Output { get; private set; }
         public string Log { get; private set; }
@@ -43,16 +42,16 @@ namespace satin_nab.Tests
             string[] args = kept.Concat(given.Where(g => !g.EndsWith("=-"))).ToArray();
 
             Till till = new Till();
-            till.Folder = Path.Combine(Path.GetTempPath(), "satin-nab-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(till.Folder);
+            string folder = Path.Combine(Path.GetTempPath(), "satin-nab-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
 
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "satin-nab.exe");
-            string[] all = wrapper.Concat(new string[] { "mono", exe, "path=" + Path.Combine(till.Folder, "log") })
+            string[] all = wrapper.Concat(new string[] { "mono", exe, "path=" + Path.Combine(folder, "log") })
                 .Concat(args).ToArray();
 
             ProcessStartInfo start = new ProcessStartInfo(all[0],
                 string.Join(" ", all.Skip(1).Select(a => "\"" + a + "\"")));
-            start.WorkingDirectory = till.Folder;
+            start.WorkingDirectory = folder;
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
@@ -66,8 +65,8 @@ namespace satin_nab.Tests
                 till.ExitCode = process.ExitCode;
             }
 
-            string output = Path.Combine(till.Folder, "sub", "dir", "r.txt");
-            string log = Path.Combine(till.Folder, "log", "nab.txt");
+            string output = Path.Combine(folder, "sub", "dir", "r.txt");
+            string log = Path.Combine(folder, "log", "nab.txt");
             till.Output = File.Exists(output) ? File.ReadAllText(output) : "";
             till.Log = File.Exists(log) ? File.ReadAllText(log) : "";
             return till;
