@@ -41,7 +41,7 @@ namespace satin_nab
             { "process", "o", "", "calling Satin process ID" }
         };
 
-        private static Dictionary<string, string> c = null;
+        private static Dictionary<string, string> _parameterValues = null;
 
         /// <summary>
         /// ReportError writes the output file and then ends the process with exit code -1, so
@@ -85,7 +85,7 @@ namespace satin_nab
             try
             {
                 // A failure here is still written to the output file named by the pre-scan.
-                c = G.getParameters(args, parameters);
+                _parameterValues = G.getParameters(args, parameters);
             }
             catch (Exception ex)
             {
@@ -97,21 +97,21 @@ namespace satin_nab
             }
 
             //
-            // output was only pre-scanned from args. Now read it from c, so
-            // the file name is read either way.
+            // output was only pre-scanned from args. Now read it from the
+            // parsed parameters, so the file name is read either way.
             //
-            if (c.ContainsKey("output"))
+            if (_parameterValues.ContainsKey("output"))
             {
                 // SetPath ignores an empty value, so an empty output parameter keeps the
                 // pre-scanned or default path.
-                OutputWriter.SetPath(c["output"]);
+                OutputWriter.SetPath(_parameterValues["output"]);
             }
 
             WarnOnSplitArguments(g, args);
 
             // Trimmed and lower-cased, so " Test" selects test mode. Without the key the mode is
             // normal.
-            string mode = c.ContainsKey("mode") ? c["mode"].Trim().ToLower() : "normal";
+            string mode = _parameterValues.ContainsKey("mode") ? _parameterValues["mode"].Trim().ToLower() : "normal";
 
             //
             // The parameter dump, the build line and the masked command line
@@ -125,9 +125,9 @@ namespace satin_nab
             }
 
             // Fail does not return. The process exits with -1 after the file is written.
-            if (c.ContainsKey("error"))
+            if (_parameterValues.ContainsKey("error"))
             {
-                Fail(g, OutputWriter.ErrMissingParameter, c["error"]);
+                Fail(g, OutputWriter.ErrMissingParameter, _parameterValues["error"]);
                 return 0;
             }
 
@@ -135,7 +135,7 @@ namespace satin_nab
             // message quotes the value as given.
             if (mode != "normal" && mode != "test" && mode != "simulate")
             {
-                string message = "mode must be normal, test or simulate, got '" + c["mode"] + "'";
+                string message = "mode must be normal, test or simulate, got '" + _parameterValues["mode"] + "'";
                 Fail(g, OutputWriter.ErrInvalidParameter, message);
                 return 0;
             }
@@ -160,7 +160,8 @@ namespace satin_nab
             {
                 // Exception text can carry request values, so the card, CVV and password are
                 // masked before they are logged or written.
-                string message = Mask.Scrub(ex.Message, c["card"], c["cvv"], c["password"]);
+                string message = Mask.Scrub(ex.Message,
+                    _parameterValues["card"], _parameterValues["cvv"], _parameterValues["password"]);
                 Fail(g, OutputWriter.ErrUndecipherable, "Unhandled error: " + message, -1);
                 return -1;
             }
@@ -242,9 +243,9 @@ namespace satin_nab
         {
             // Read with defaults, because the header is written before missing parameters are
             // reported.
-            string card = c.ContainsKey("card") ? c["card"] : "";
-            string cvv = c.ContainsKey("cvv") ? c["cvv"] : "";
-            string password = c.ContainsKey("password") ? c["password"] : "";
+            string card = _parameterValues.ContainsKey("card") ? _parameterValues["card"] : "";
+            string cvv = _parameterValues.ContainsKey("cvv") ? _parameterValues["cvv"] : "";
+            string password = _parameterValues.ContainsKey("password") ? _parameterValues["password"] : "";
 
             Console.WriteLine();
             g.WriteLog("", 0, 1);
@@ -263,7 +264,7 @@ namespace satin_nab
             g.WriteLog(commandLine);
 
             g.WriteLog("--- parameters received ---");
-            foreach (KeyValuePair<string, string> entry in c)
+            foreach (KeyValuePair<string, string> entry in _parameterValues)
             {
                 // Card, cvv and password are masked by key name. Every other value is logged as
                 // given.
@@ -278,32 +279,32 @@ namespace satin_nab
 
             // On failure Fail ends the process, so amount and the expiry parts are always set when
             // the request below is built.
-            if (!PaymentRequest.TryConvertAmount(c["amount"], out amount, out message))
+            if (!PaymentRequest.TryConvertAmount(_parameterValues["amount"], out amount, out message))
             {
                 Fail(g, OutputWriter.ErrInvalidParameter, message);
             }
 
-            if (!PaymentRequest.TryParseExpiry(c["expiry"], out expiryMonth, out expiryYear, out message))
+            if (!PaymentRequest.TryParseExpiry(_parameterValues["expiry"], out expiryMonth, out expiryYear, out message))
             {
                 Fail(g, OutputWriter.ErrInvalidParameter, message);
             }
 
             if (mode == "test" || mode == "simulate")
             {
-                g.WriteLog("amount " + c["amount"] + " cents converted to " + amount + " AUD");
+                g.WriteLog("amount " + _parameterValues["amount"] + " cents converted to " + amount + " AUD");
             }
 
             // Currency is fixed. Amount is in dollars here, e.g. "10.50".
             return new PaymentRequest()
             {
-                Reference = c["ref"],
-                MerchantId = c["merchant"],
-                KeyId = c["keyid"],
-                Secret = c["password"],
-                CardNumber = c["card"],
+                Reference = _parameterValues["ref"],
+                MerchantId = _parameterValues["merchant"],
+                KeyId = _parameterValues["keyid"],
+                Secret = _parameterValues["password"],
+                CardNumber = _parameterValues["card"],
                 ExpiryMonth = expiryMonth,
                 ExpiryYear = expiryYear,
-                Cvv = c["cvv"],
+                Cvv = _parameterValues["cvv"],
                 Amount = amount,
                 Currency = "AUD",
                 Mode = mode

@@ -67,13 +67,13 @@ namespace satin_nab.Tests
         [Fact]
         public void ParametersAreReadByName()
         {
-            Dictionary<string, string> c = G.getParameters(new string[] { "--CARD= 41 ", "cvv=", "stray" }, Rows);
+            Dictionary<string, string> values = G.getParameters(new string[] { "--CARD= 41 ", "cvv=", "stray" }, Rows);
 
-            Assert.Equal("41", c["card"]);
-            Assert.Equal("", c["cvv"]);
-            Assert.Equal("normal", c["mode"]);
-            Assert.False(c.ContainsKey("error"));
-            Assert.False(c.ContainsKey("stray"));
+            Assert.Equal("41", values["card"]);
+            Assert.Equal("", values["cvv"]);
+            Assert.Equal("normal", values["mode"]);
+            Assert.False(values.ContainsKey("error"));
+            Assert.False(values.ContainsKey("stray"));
 
             Dictionary<string, string> missing = G.getParameters(new string[] { "mode=test" }, Rows);
             Assert.Equal("test", missing["mode"]);
