@@ -116,7 +116,7 @@ namespace satin_nab
                 // No guessed URL - fail cleanly instead.
                 //
                 string message = "No NAB endpoint is configured for mode=" + request.Mode + ".";
-                _log.WriteLog("##### ERROR: " + message);
+                _log.WriteLog(OutputWriter.ErrorPrefix + message);
                 return Fail(OutputWriter.ErrNotImplemented, message);
             }
 
@@ -141,7 +141,7 @@ namespace satin_nab
             {
                 // Only the base64 decode of the secret throws FormatException here.
                 string message = "The password is not a valid NAB shared secret (expected a base64 value).";
-                _log.WriteLog("##### ERROR: " + message);
+                _log.WriteLog(OutputWriter.ErrorPrefix + message);
                 return Fail(OutputWriter.ErrAuthFailed, message);
             }
 
@@ -299,7 +299,7 @@ namespace satin_nab
             if (httpStatus == 401)
             {
                 string message = "Authentication failed - check the merchant, keyid and password values.";
-                _log.WriteLog("##### ERROR: " + message);
+                _log.WriteLog(OutputWriter.ErrorPrefix + message);
                 return Fail(OutputWriter.ErrAuthFailed, message);
             }
 
@@ -312,7 +312,7 @@ namespace satin_nab
             catch (JsonException)
             {
                 string message = "Could not read NAB's response (HTTP " + httpStatus + ").";
-                _log.WriteLog("##### ERROR: " + message + " "
+                _log.WriteLog(OutputWriter.ErrorPrefix + message + " "
                     + Mask.Scrub(text, request.CardNumber, request.Cvv, request.Secret));
                 return Fail(OutputWriter.ErrUnparseableBody, message);
             }
@@ -327,7 +327,7 @@ namespace satin_nab
             if (string.IsNullOrEmpty(status))
             {
                 string message = "NAB's response had no status (HTTP " + httpStatus + ").";
-                _log.WriteLog("##### ERROR: " + message);
+                _log.WriteLog(OutputWriter.ErrorPrefix + message);
                 return Fail(OutputWriter.ErrNoStatus, message);
             }
 
@@ -373,7 +373,7 @@ namespace satin_nab
             if (httpStatus == 400 || status == "INVALID_REQUEST")
             {
                 string message = "NAB rejected the request: " + (detail ?? status) + Details(rsp);
-                _log.WriteLog("##### ERROR: " + message);
+                _log.WriteLog(OutputWriter.ErrorPrefix + message);
                 return new PaymentResponse()
                 {
                     Approved = false,
@@ -390,7 +390,7 @@ namespace satin_nab
             {
                 string message = "NAB reported a server error (HTTP " + httpStatus + "): "
                     + (detail ?? status) + ". The outcome may be unknown - verify in the NAB portal before retrying.";
-                _log.WriteLog("##### ERROR: " + message);
+                _log.WriteLog(OutputWriter.ErrorPrefix + message);
                 return new PaymentResponse()
                 {
                     Approved = false,
@@ -409,7 +409,7 @@ namespace satin_nab
                 + (string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")")
                 + ". Treated as not approved - verify in the NAB portal before retrying.";
 
-            _log.WriteLog("##### ERROR: " + otherMessage);
+            _log.WriteLog(OutputWriter.ErrorPrefix + otherMessage);
 
             return new PaymentResponse()
             {
@@ -473,14 +473,14 @@ namespace satin_nab
             {
                 string detail = "Could not reach NAB (" + ex.Status + "): " + message
                     + ". The card was NOT charged - safe to retry.";
-                _log.WriteLog("##### ERROR: " + detail);
+                _log.WriteLog(OutputWriter.ErrorPrefix + detail);
                 return Fail(OutputWriter.ErrRequestStream, detail);
             }
 
             string unknown = "No response from NAB (" + ex.Status + "): " + message
                 + ". OUTCOME UNKNOWN - the card may have been charged. Check the NAB portal for reference "
                 + request.Reference + " before retrying.";
-            _log.WriteLog("##### ERROR: " + unknown);
+            _log.WriteLog(OutputWriter.ErrorPrefix + unknown);
             return Fail(OutputWriter.ErrTimeoutUnknown, unknown);
         }
 

@@ -49,7 +49,7 @@ namespace satin_nab
         /// </summary>
         private static void Fail(G g, int errorId, string message, int errorLevel = 0)
         {
-            g.WriteLog("##### ERROR: " + message, errorLevel);
+            g.WriteLog(OutputWriter.ErrorPrefix + message, errorLevel);
             OutputWriter.ReportError(errorId, message);
         }
 
