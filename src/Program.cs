@@ -257,11 +257,9 @@ namespace satin_nab
                     : "";
             g.WriteLog("v" + G.getAssemblyVersion() + " satin-nab.exe" + banner);
 
-            string commandLine = Environment.CommandLine;
             // The raw command line holds the card, CVV and password, so they are replaced before
             // it reaches the log.
-            commandLine = Mask.Scrub(commandLine, card, cvv, password);
-            g.WriteLog(commandLine);
+            g.WriteLog(Mask.Scrub(Environment.CommandLine, card, cvv, password));
 
             g.WriteLog("--- parameters received ---");
             foreach (KeyValuePair<string, string> entry in _parameterValues)
